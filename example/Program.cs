@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
-using Evvovik.Discovery;
 using Evvovik.Discovery.Configuration;
 using Evvovik.Net;
 using Evvovik.Threading;

@@ -8,8 +8,6 @@ using System.Reactive.Subjects;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging.Abstractions;
 using Evvovik.Net;
-using Evvovik.Threading;
-using Thinktecture.Net.NetworkInformation;
 
 namespace Evvovik.Discovery.Tests
 {
@@ -69,7 +67,7 @@ namespace Evvovik.Discovery.Tests
       [Fact]
       public void SendingSocketsFollowTheAddressList()
       {
-         using var real = new NetworkInterfaceAddressInformation(NullLogger.Instance, new PeriodicTaskFactory(NullLogger.Instance), new NetworkInterfaceInformation(), TimeSpan.Zero);
+         using var real = TestSupport.RealAddresses();
          var all = real.Addresses;
          var loopback = all.Where(a => a.Address.Unwrap().Equals(IPAddress.Loopback)).ToList();
          using var addresses = new AddressList(loopback);

@@ -41,8 +41,7 @@ namespace Evvovik.Discovery.Tests
       [Fact]
       public void ListsTheLoopbackAddressOfTheRealCards()
       {
-         TestSupport.Require();
-         using var information = new NetworkInterfaceAddressInformation(NullLogger.Instance, new PeriodicTaskFactory(NullLogger.Instance), new NetworkInterfaceInformation(), TimeSpan.Zero);
+         using var information = TestSupport.RealAddresses();
 
          Assert.Contains(information.Addresses, a => a.Address.Unwrap().Equals(IPAddress.Loopback));
       }

@@ -19,13 +19,20 @@ namespace Evvovik.Discovery.Tests
       }
 
       /// <summary>
+      /// The addresses of the namespace's real cards, read once.
+      /// </summary>
+      public static NetworkInterfaceAddressInformation RealAddresses()
+      {
+         Require();
+         return new NetworkInterfaceAddressInformation(NullLogger.Instance, new PeriodicTaskFactory(NullLogger.Instance), new NetworkInterfaceInformation(), TimeSpan.Zero);
+      }
+
+      /// <summary>
       /// The real client factory, over the real cards of the namespace.
       /// </summary>
       public static MulticastClientFactory ClientFactory()
       {
-         Require();
-         var addresses = new NetworkInterfaceAddressInformation(NullLogger.Instance, new PeriodicTaskFactory(NullLogger.Instance), new NetworkInterfaceInformation(), TimeSpan.Zero);
-         return new MulticastClientFactory(NullLogger.Instance, new SocketFactory(), addresses);
+         return new MulticastClientFactory(NullLogger.Instance, new SocketFactory(), RealAddresses());
       }
 
       public static async Task WaitUntil(Func<bool> condition)
