@@ -156,9 +156,9 @@ namespace Evvovik.Discovery
       /// </summary>
       public void Dispose()
       {
-         // Ends the stream for subscribers, then stops the periodic check.
-         _subject?.Dispose();
+         // Stops the periodic check before disposing the subject that its ticks publish to.
          _disposable?.Dispose();
+         _subject?.Dispose();
       }
    }
 }

@@ -19,6 +19,7 @@ namespace Evvovik.Discovery.Tests
       private readonly Card _cardA = new Card("a");
       private readonly Card _cardB = new Card("b");
       private Action<CancellationToken> _action;
+      private Action _onStop;
 
       INetworkInterface[] INetworkInterfaceInformation.GetAllNetworkInterfaces() => new INetworkInterface[] { _cardA, _cardB };
 
@@ -32,9 +33,7 @@ namespace Evvovik.Discovery.Tests
       {
       }
 
-      void IDisposable.Dispose()
-      {
-      }
+      void IDisposable.Dispose() => _onStop?.Invoke();
 
       private void Tick() => _action(CancellationToken.None);
 
@@ -70,6 +69,17 @@ namespace Evvovik.Discovery.Tests
          Tick();
          Assert.Equal(3, published.Count);
          Assert.Equal("b", Assert.Single(information.Addresses).NetworkInterface.Id);
+      }
+
+      [Fact]
+      public void DisposeLetsATickThatRunsMeanwhileFinish()
+      {
+         var information = new NetworkInterfaceAddressInformation(NullLogger.Instance, this, this);
+         _cardA.Addresses.Add("192.0.2.1");
+         // A tick that runs while the periodic check is being stopped.
+         _onStop = Tick;
+
+         information.Dispose();
       }
 
       private sealed class Card : INetworkInterface, IIPInterfaceProperties
