@@ -8,7 +8,6 @@ using Microsoft.Extensions.Logging;
 using Evvovik.Threading;
 using Thinktecture.Net;
 using Thinktecture.Net.NetworkInformation;
-using ThinkIPAddress = Thinktecture.Net.IIPAddress;
 
 namespace Evvovik.Discovery
 {
@@ -28,7 +27,7 @@ namespace Evvovik.Discovery
       /// Replaced as a whole and never changed in place. The reference check in the periodic task
       /// relies on this, and readers always see one complete snapshot.
       /// </summary>
-      private Dictionary<ThinkIPAddress, NetworkInterfaceAddress> _addresses;
+      private Dictionary<IIPAddress, NetworkInterfaceAddress> _addresses;
 
       /// <summary>
       /// Gets the observable with all matching addresses of all NICs.
@@ -134,9 +133,9 @@ namespace Evvovik.Discovery
          return task;
       }
 
-      private Dictionary<ThinkIPAddress, NetworkInterfaceAddress> GetOwnAddresses()
+      private Dictionary<IIPAddress, NetworkInterfaceAddress> GetOwnAddresses()
       {
-         var data = new Dictionary<ThinkIPAddress, NetworkInterfaceAddress>();
+         var data = new Dictionary<IIPAddress, NetworkInterfaceAddress>();
 
          foreach (var nic in _nicInfo.GetAllNetworkInterfaces())
          {
