@@ -47,7 +47,7 @@ namespace Evvovik.Discovery
       /// </exception>
       public ServerResponse(
          Command command,
-         System.Net.IPEndPoint remoteEndPoint,
+         IPEndPoint remoteEndPoint,
          DiscoveryData payload)
       {
          // All three parts are required, so a response always has a command, a sender endpoint and
