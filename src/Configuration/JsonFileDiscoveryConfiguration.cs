@@ -66,9 +66,7 @@ namespace Evvovik.Discovery.Configuration
 
       private static JsonFile GetJsonFile(string path)
       {
-         var fileContent = File.ReadAllText(path);
-         var file = JsonConvert.DeserializeObject<JsonFile>(fileContent);
-         return file;
+         return JsonConvert.DeserializeObject<JsonFile>(File.ReadAllText(path));
       }
 
       public void DeleteConfigFile()
